@@ -207,7 +207,7 @@ internal sealed class ClientWindow : Form{
                 // Scripts may come only from this origin, images from here, the media server or
                 // data URIs, and audio from here or blob URLs, while connect-src 'none' blocks
                 // fetch and XHR, so the page can reach the host only through web messages.
-                e.Response=view.CoreWebView2.Environment.CreateWebResourceResponse(resource,200,"OK","Content-Type: "+Mime(path)+"\r\nCache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nContent-Security-Policy: default-src 'none'; script-src 'self'; style-src 'self' 'unsafe-inline'; img-src 'self' https://media.streamvault.example data:; media-src 'self' blob:; connect-src 'none'; base-uri 'none'; object-src 'none'; frame-src 'none'; form-action 'none'\r\n");
+                e.Response=view.CoreWebView2.Environment.CreateWebResourceResponse(resource,200,"OK","Content-Type: "+Mime(path)+"\r\nCache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nContent-Security-Policy: default-src 'none'; script-src 'self'; style-src 'self' 'unsafe-inline'; img-src 'self' "+Rules.Media+" data:; media-src 'self' blob:; connect-src 'none'; base-uri 'none'; object-src 'none'; frame-src 'none'; form-action 'none'\r\n");
             }
             else if(Rules.Match(path,"^/stream/[a-f0-9]{32}$"))
             {
@@ -241,7 +241,7 @@ internal sealed class ClientWindow : Form{
                 // A remote path that fails the media path rule throws a plain exception, which
                 // ends in the generic 503 reply.
                 if(!Rules.MediaPath(path2))throw new Exception();
-                var req=new HttpRequestMessage(HttpMethod.Get,"https://media.streamvault.example/suena"+path2);
+                var req=new HttpRequestMessage(HttpMethod.Get,Rules.Media+"/suena"+path2);
                 // The header is parsed against an unbounded size only to reject malformed values
                 // before it is forwarded unchanged.
                 if(range!=null){Rules.Range(range,long.MaxValue);req.Headers.TryAddWithoutValidation("Range",range);}
@@ -277,18 +277,18 @@ internal sealed class ClientWindow : Form{
     /// and sit under /suena/; then the token from its fragment is posted to the matching entry
     /// endpoint. Music sends the id, a rental sends it as code.
     /// </summary>
-    async System.Threading.Tasks.Task Grant(bool music,string id){var r=await session.Request("https://media.streamvault.example",music?"/api/musica/enlace":"/api/reproduccion/enlace","POST",music?(object)new{id}:new{code=id});var payload=Data.Map(r);
-        if(!Uri.TryCreate(Data.Text(payload,"url"),UriKind.Absolute,out Uri? uri)||uri.GetLeftPart(UriPartial.Authority)!="https://media.streamvault.example"||uri.UserInfo!=""||!uri.AbsolutePath.StartsWith("/suena/"))throw new Exception("Enlace de reproducción inválido.");
+    async System.Threading.Tasks.Task Grant(bool music,string id){var r=await session.Request(Rules.Media,music?"/api/musica/enlace":"/api/reproduccion/enlace","POST",music?(object)new{id}:new{code=id});var payload=Data.Map(r);
+        if(!Uri.TryCreate(Data.Text(payload,"url"),UriKind.Absolute,out Uri? uri)||uri.GetLeftPart(UriPartial.Authority)!=Rules.Media||uri.UserInfo!=""||!uri.AbsolutePath.StartsWith("/suena/"))throw new Exception("Enlace de reproducción inválido.");
         // The token must be exactly 64 lowercase hex characters, either first in the fragment or
         // after an ampersand, and end at an ampersand or at the end of the fragment.
         var m=System.Text.RegularExpressions.Regex.Match(uri.Fragment,"(?:^#|&)token=([a-f0-9]{64})(?:&|$)");
-        if(!m.Success)throw new Exception("Enlace incompleto.");await session.Request("https://media.streamvault.example",music?"/api/musica/entrar":"/api/reproduccion/entrar","POST",new{token=m.Groups[1].Value});}
+        if(!m.Success)throw new Exception("Enlace incompleto.");await session.Request(Rules.Media,music?"/api/musica/entrar":"/api/reproduccion/entrar","POST",new{token=m.Groups[1].Value});}
     async System.Threading.Tasks.Task Prepare(string path,int owner)
     {if(!Rules.MediaPath(path))throw new Exception();
         // At most 240 polls 1500 ms apart, about six minutes of waiting plus request time; a
         // session change or closing cancels the wait between polls.
         for(int i=0;i<240;i++)
-        {if(owner!=generation||closing)throw new Exception("Reproducción cancelada.");var response=await session.Request("https://media.streamvault.example",path,"POST",new{});var state=Data.Map(response);if(Data.Text(state,"state")=="ready")return;await System.Threading.Tasks.Task.Delay(1500);}
+        {if(owner!=generation||closing)throw new Exception("Reproducción cancelada.");var response=await session.Request(Rules.Media,path,"POST",new{});var state=Data.Map(response);if(Data.Text(state,"state")=="ready")return;await System.Threading.Tasks.Task.Delay(1500);}
         throw new Exception("La preparación está tardando. Vuelve a intentarlo en unos minutos.");}
     async System.Threading.Tasks.Task<object?> Play(string id)
     {
@@ -348,7 +348,7 @@ internal sealed class ClientWindow : Form{
             // semilla nueva generada para cada descarga.
             await Grant(true,id);
             await Prepare("/api/musica/preparar/"+id+"?calidad=original",owner);
-            using(var response=await session.Http.GetAsync("https://media.streamvault.example/suena/api/musica/archivo/"+id+"?calidad=original",HttpCompletionOption.ResponseHeadersRead))
+            using(var response=await session.Http.GetAsync(Rules.Media+"/suena/api/musica/archivo/"+id+"?calidad=original",HttpCompletionOption.ResponseHeadersRead))
             {
                 if(!response.IsSuccessStatusCode)throw new Exception("No se pudo descargar esta canción.");
                 // The size must be declared and between 1 byte and 500 MiB (524,288,000 bytes).
@@ -383,7 +383,7 @@ internal sealed class ClientWindow : Form{
         object? fresh;
         try
         {
-            fresh=await session.Request("https://media.streamvault.example","/musica/catalogo.json","GET",null);
+            fresh=await session.Request(Rules.Media,"/musica/catalogo.json","GET",null);
             session.Cache("catalog",fresh);
             online=true;
         }
@@ -554,7 +554,7 @@ internal sealed class ClientWindow : Form{
                 // fetched.
                 if(!Rules.Match(code,"^\\d{1,8}$"))throw new Exception("Película no disponible.");
                 await Grant(false,code);
-                var checkout=await session.Request("https://media.streamvault.example","/api/reproducciones/"+code,"GET",null);
+                var checkout=await session.Request(Rules.Media,"/api/reproducciones/"+code,"GET",null);
                 result=checkout;
             }
             else if(action=="movieFile")

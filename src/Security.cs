@@ -21,9 +21,9 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 internal static class Rules {
   public const string Local="https://app.suenaplay.invalid";
-  public const string Public="https://media.musichost.example";
-  public const string Customer="https://media.musichost.example";
-  public const string Media="https://media.musichost.example";
+  public const string Public="https://media.quarevel.com";
+  public const string Customer="https://media.quarevel.com";
+  public const string Media="https://media.quarevel.com";
   public static bool Match(string value,string pattern){return Regex.IsMatch(value??"",pattern);}
   /// <summary>
   /// Accepts only absolute https URLs with no user info whose scheme, host and any non-default
@@ -137,7 +137,7 @@ internal sealed class Session {
   /// Revoke saves the revoked state first; Clear then wipes everything and saves an empty map.
   /// </summary>
   public void Logout(){Revoke();State.Clear();Save();}
-  public async Task<object> Request(string origin,string path,string method,object payload){
+  public async Task<object> Request(string origin,string path,string method,object payload=null){
     if(!new[]{Rules.Customer,Rules.Media,Rules.Public}.Contains(origin))throw new Exception("Destino inválido.");
     var captured=Epoch;var req=new HttpRequestMessage(new HttpMethod(method),origin+"/suena"+path);
     // A POST always carries a JSON body, "{}" when the payload is null; a GET never does.
@@ -158,7 +158,7 @@ internal sealed class Session {
       }
     }finally{req.Dispose();}
   }
-  public async Task<object> Api(string route,string method,object body){
+  public async Task<object> Api(string route,string method,object body=null){
     if(!Rules.Api(route,method))throw new Exception("Operación no disponible.");
     try{
       var data=await Request(Rules.Customer,"/api/"+route,method,body);
