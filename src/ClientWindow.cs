@@ -407,7 +407,7 @@ internal sealed class ClientWindow : Form{
             foreach(string id in tracks.Keys.Where(x=>!oldIds.Contains(x)))flags[id]=Data.Now;
         }
         session.Cache("newCatalog",flags);
-        return new{items=tracks.Values.ToArray(),online,updated=Data.Text(Data.Map(fresh),"updated")};
+        return new{items=tracks.Values.ToArray(),online,updated=Data.Text(Data.Map(fresh),"updated"),newTracks=flags.Keys.ToArray()};
     }
     /// <summary>
     /// Runs a full Catalog, including the network fetch, and returns its first 30 items.
