@@ -11,7 +11,7 @@ stop(){ if alive; then kill "$(cat "$P")";for _ in $(seq 50);do alive||break;sle
 if [ "${1:-}" = stop ];then stop;echo "Servidor sustituto detenido.";exit 0;fi
 mkdir -p "$C" "$R"
 if [ ! -s "$C/server.crt" ];then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout "$C/ca.key" -out "$C/ca.crt" -subj "/CN=SuenaPlay CA local (sustituto)" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout "$C/ca.key" -out "$C/ca.crt" -subj "/CN=SuenaPlay CA local (sustituto) $(date +%s)" \
     -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -keyout "$C/server.key" -out "$C/server.csr" -subj /CN=media.quarevel.com 2>/dev/null
   printf 'subjectAltName=DNS:media.quarevel.com\nbasicConstraints=CA:FALSE\nkeyUsage=digitalSignature,keyEncipherment\nextendedKeyUsage=serverAuth\n' >"$C/ext"
