@@ -16,6 +16,18 @@ public class StreamTests {
     Assert.True(owner.Disposed); Assert.False(input.CanRead);
   }
 
+  // Download reads the response through CheckedInput: a cancelled check, a short or a long body fail.
+  [Fact]
+  public void CheckedInputStopsOnCancelAndOnAWrongSize() {
+    bool go = true; var buffer = new byte[100];
+    var cancelled = new CheckedInput(new MemoryStream(new byte[100]), () => go, 100);
+    Assert.Equal(100, cancelled.Read(buffer, 0, 100)); go = false;
+    Assert.Throws<IOException>(() => cancelled.Read(buffer, 0, 1));
+    var shorter = new CheckedInput(new MemoryStream(new byte[90]), () => true, 100);
+    Assert.Equal(90, shorter.Read(buffer, 0, 100)); Assert.Throws<IOException>(() => shorter.Read(buffer, 0, 100));
+    Assert.Throws<IOException>(() => new CheckedInput(new MemoryStream(new byte[101]), () => true, 100).Read(new byte[101], 0, 101));
+  }
+
   [Fact]
   public void EncryptedAudioRefusesShortFilesAndMovedBlocks() {
     var file = Path.GetTempFileName(); var key = Data.Bytes(32); var plain = Data.Bytes(3 * 65536);
