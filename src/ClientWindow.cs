@@ -413,7 +413,7 @@ internal sealed class ClientWindow : Form{
     /// Runs a full Catalog, including the network fetch, and returns its first 30 items.
     /// </summary>
     async System.Threading.Tasks.Task<object?> Highlights()
-    {var catalog=Data.Map(Data.Json.DeserializeObject(Data.Json.Serialize(await Catalog())));return new{items=Data.Array(catalog.ContainsKey("items")?catalog["items"]:null).Take(30).ToArray()};}
+    {await Catalog();return new{items=tracks.Values.Take(30).ToArray()};}
     object LocalState()
     {
         // Sweeping first keeps the reported downloads consistent with the files on disk.
