@@ -22,11 +22,11 @@ async function catalog() {
 function button(text, action) { const b = document.createElement("button"); b.textContent = text; b.onclick = () => action().catch(e => show(e.message)); return b; }
 function render() {
   $("catalogo").replaceChildren(...tracks.map(t => {
-    const li = document.createElement("li"), name = document.createElement("span"), saved = favorites.includes(t.id), local = downloads.includes(t.id);
+    const li = document.createElement("li"), name = document.createElement("span"), favorite = favorites.includes(t.id), local = downloads.includes(t.id);
     name.textContent = t.title + (t.artist ? " · " + t.artist : "") + (progress[t.id] != null ? " · " + progress[t.id] + " %" : "");
     if (fresh.includes(t.id)) { const n = document.createElement("b"); n.className = "nuevo"; n.textContent = "NUEVO"; li.append(n); }
     li.append(name, button("Reproducir", () => play(tracks.map(x => x.id), tracks.indexOf(t))),
-      button(saved ? "Quitar de favoritos" : "Favorito", async () => { await send("api", { route: "musica/favoritos", method: "POST", body: { id: t.id, saved: !saved } }); favorites = saved ? favorites.filter(x => x != t.id) : favorites.concat(t.id); render(); }),
+      button(favorite ? "Quitar de favoritos" : "Favorito", async () => { await send("api", { route: "musica/favoritos", method: "POST", body: { id: t.id, saved: !favorite } }); favorites = favorite ? favorites.filter(x => x != t.id) : favorites.concat(t.id); render(); }),
       local ? button("Quitar descarga", async () => { await send("removeDownload", { id: t.id }); downloads = downloads.filter(x => x != t.id); render(); })
             : button("Descargar", async () => { progress[t.id] = 0; render(); try { await send("download", { id: t.id }); } finally { delete progress[t.id]; render(); } }));
     return li;
