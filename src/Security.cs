@@ -70,7 +70,7 @@ internal static class Data {
   /// Non-object values become an empty dictionary, so callers can look up keys without null checks.
   /// </summary>
   public static Dictionary<string,object> Map(object value){return value as Dictionary<string,object>??new Dictionary<string,object>();}
-  public static string Text(Dictionary<string,object> v,string key){object value;return v.TryGetValue(key,out value)&&value!=null?Convert.ToString(value):"";}
+  public static string Text(Dictionary<string,object> v,string key){object value;return v.TryGetValue(key,out value)&&value!=null?Convert.ToString(value,System.Globalization.CultureInfo.InvariantCulture):"";}
   /// <summary>
   /// Missing, null or unparseable values give 0; invariant culture keeps "." as the decimal point.
   /// </summary>

@@ -17,6 +17,8 @@ static class Client {
   public static Process Start(string arguments, bool input = false, string data = null) {
     bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
     var info = new ProcessStartInfo(windows ? Exe : "mono", (windows ? "" : "\"" + Exe + "\" ") + arguments) { UseShellExecute = false, RedirectStandardInput = input, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetTempPath() };
+    // Under Mono the culture follows LANG: a Spanish (Colombia) user, who writes 33,5 for 33.5.
+    info.EnvironmentVariables["LANG"] = "es_CO.UTF-8";
     // Under Mono the per-user folder (local application data) follows XDG_DATA_HOME.
     if (data != null) { info.EnvironmentVariables["XDG_DATA_HOME"] = data; info.EnvironmentVariables["LOCALAPPDATA"] = data; }
     return Process.Start(info);

@@ -62,9 +62,9 @@ public class WindowTests {
   public void PlayerStateIsKeptPerAccountAndShownByState() {
     using (var window = SignedIn()) {
       var ids = Data.Array(Map(window.Result("catalog"))["items"]).Take(2).Select(x => Data.Text(Map(x), "id")).ToArray();
-      window.Result("playerState", new { ids = new[] { ids[0], "no-es-un-id", ids[1] }, index = 2, position = 33, mode = 4, volume = 0 });
+      window.Result("playerState", new { ids = new[] { ids[0], "no-es-un-id", ids[1] }, index = 2, position = 33.5, mode = 4, volume = 0 });
       var player = Map(Map(window.Result("state"))["player"]);
-      Assert.Equal(ids, Data.Array(player["ids"]).Cast<string>().ToArray()); Assert.Equal(1, player["index"]); Assert.Equal(4, player["mode"]);
+      Assert.Equal(ids, Data.Array(player["ids"]).Cast<string>().ToArray()); Assert.Equal(1, player["index"]); Assert.Equal(4, player["mode"]); Assert.Equal(33.5m, player["position"]);
     }
   }
 
