@@ -339,7 +339,8 @@ internal sealed class ClientWindow : Form{
         await session.Api("musica/estado","GET",null);LoadDownloads();SweepDownloads();if(!session.License())throw new Exception("Necesitas un plan de Música activo.");
         // A track already in the index is reported as done without downloading it again.
         if(Entry(id)!=null)return new{id};
-        downloading=true;int owner=generation;string account=session.Account;
+        // Checked again here: another download may have started while this one awaited the state.
+        if(downloading)throw new Exception("Espera a que termine la descarga actual.");downloading=true;int owner=generation;string account=session.Account;
         // Data is written to a .partial file and moved into place only after every check passes.
         Directory.CreateDirectory(Path.Combine(folder,"Audio"));string final=AudioFile(id);string part=final+".partial";
         try
