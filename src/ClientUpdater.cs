@@ -36,7 +36,7 @@ static class ClientUpdater {
   }
 
   public static async Task<object> Check(Session session, Form window, bool install) {
-    var m = Data.Map(await session.Request("https://media.quarevel.com", "/windows/app/version.json", "GET"));
+    var m = Data.Map(await session.Request(Rules.Media, "/windows/app/version.json", "GET"));
     // A missing or non-boolean "available" means no update, not an error.
     if (!m.ContainsKey("available") || !(m["available"] is bool) || !((bool)m["available"])) return new { available = false };
     if (!Valid(m)) throw new IOException("La actualización no es válida.");
