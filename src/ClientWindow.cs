@@ -122,8 +122,8 @@ internal sealed class ClientWindow : Form{
     /// open, and permissions and downloads are refused. The request filter sends every request to
     /// that origin through Resource, so the page and its streams are answered by the host.
     /// </summary>
-    async System.Threading.Tasks.Task Start()
-    {view=new WebView2{Dock=DockStyle.Fill,DefaultBackgroundColor=BackColor};Controls.Add(view);try{var env=await CoreWebView2Environment.CreateAsync(null,Path.Combine(folder,"Navegador"));await view.EnsureCoreWebView2Async(env);var fullScreenRelay=new EventHandler<object>((_,_)=>SetFullScreen(view.CoreWebView2.ContainsFullScreenElement));view.CoreWebView2.Settings.AreDevToolsEnabled=false;view.CoreWebView2.Settings.AreDefaultContextMenusEnabled=false;view.CoreWebView2.Settings.AreBrowserAcceleratorKeysEnabled=false;view.CoreWebView2.Settings.IsPasswordAutosaveEnabled=false;view.CoreWebView2.Settings.IsGeneralAutofillEnabled=false;view.CoreWebView2.Settings.IsStatusBarEnabled=false;view.CoreWebView2.Settings.IsWebMessageEnabled=true;view.CoreWebView2.NavigationStarting+=(_,e)=>{if(!Uri.TryCreate(e.Uri,UriKind.Absolute,out Uri? u)||u.GetLeftPart(UriPartial.Authority)!="https://app.suenaplay.invalid")e.Cancel=true;};view.CoreWebView2.NewWindowRequested+=(_,e)=>e.Handled=true;view.CoreWebView2.PermissionRequested+=(_,e)=>e.State=CoreWebView2PermissionState.Deny;view.CoreWebView2.DownloadStarting+=(_,e)=>e.Cancel=true;view.CoreWebView2.ContainsFullScreenElementChanged+=fullScreenRelay;view.CoreWebView2.WebMessageReceived+=Command;view.CoreWebView2.AddWebResourceRequestedFilter("https://app.suenaplay.invalid/*",CoreWebView2WebResourceContext.All);view.CoreWebView2.WebResourceRequested+=Resource;view.CoreWebView2.Navigate("https://app.suenaplay.invalid/");
+    async Task Start()
+    {view=new WebView2{Dock=DockStyle.Fill,DefaultBackgroundColor=BackColor};Controls.Add(view);try{var env=await CoreWebView2Environment.CreateAsync(null,Path.Combine(folder,"Navegador"));await view.EnsureCoreWebView2Async(env);view.CoreWebView2.Settings.AreDevToolsEnabled=false;view.CoreWebView2.Settings.AreDefaultContextMenusEnabled=false;view.CoreWebView2.Settings.AreBrowserAcceleratorKeysEnabled=false;view.CoreWebView2.Settings.IsPasswordAutosaveEnabled=false;view.CoreWebView2.Settings.IsGeneralAutofillEnabled=false;view.CoreWebView2.Settings.IsStatusBarEnabled=false;view.CoreWebView2.Settings.IsWebMessageEnabled=true;view.CoreWebView2.NavigationStarting+=(_,e)=>{if(!Uri.TryCreate(e.Uri,UriKind.Absolute,out Uri? u)||u.GetLeftPart(UriPartial.Authority)!=Rules.Local)e.Cancel=true;};view.CoreWebView2.NewWindowRequested+=(_,e)=>e.Handled=true;view.CoreWebView2.PermissionRequested+=(_,e)=>e.State=CoreWebView2PermissionState.Deny;view.CoreWebView2.DownloadStarting+=(_,e)=>e.Cancel=true;view.CoreWebView2.ContainsFullScreenElementChanged+=(_,_)=>SetFullScreen(view.CoreWebView2.ContainsFullScreenElement);view.CoreWebView2.WebMessageReceived+=Command;view.CoreWebView2.AddWebResourceRequestedFilter(Rules.Local+"/*",CoreWebView2WebResourceContext.All);view.CoreWebView2.WebResourceRequested+=Resource;view.CoreWebView2.Navigate(Rules.Local+"/");
         // Each tray item posts a control message, so it does nothing until the page is ready.
         // Every 5000 ms the timer re-sends license state for a remembered live session and stores
         // lastWall as the larger of the stored value and the current time, so that value only
@@ -212,17 +212,17 @@ internal sealed class ClientWindow : Form{
             else if(Rules.Match(path,"^/stream/[a-f0-9]{32}$"))
             {
                 // La interfaz solo conoce una clave aleatoria de esta ejecución.
-                var session=this.session;int owner=generation;
+                int owner=generation;
                 // Substring(8) drops the "/stream/" prefix, leaving the 32-hex key. An unknown key
                 // or a revoked session becomes a 401 with an empty body, and the page receives a
                 // playbackError message.
-                if(!streams.TryGetValue(path.Substring(8),out string path2)||session.Revoked)throw new ApiFailure(401,"Sesión no disponible.","");
+                if(!streams.TryGetValue(path.Substring(8),out string target)||session.Revoked)throw new ApiFailure(401,"Sesión no disponible.","");
                 string? range=e.Request.Headers.Contains("Range")?e.Request.Headers.GetHeader("Range"):null;
-                if(path2.StartsWith("offline:"))
+                if(target.StartsWith("offline:"))
                 {
                     // "offline:" is also 8 characters long, so the remainder is the 20-hex track
                     // id.
-                    string id=path2.Substring(8);Dictionary<string,object?>? meta=Entry(id);
+                    string id=target.Substring(8);Dictionary<string,object?>? meta=Entry(id);
                     if(meta==null||!session.License())throw new ApiFailure(403,"La autorización de Música no está vigente.","");
                     long size=(long)Data.Number(meta,"bytes");Tuple<long,long> interval;
                     try{interval=Rules.Range(range,size);}catch{e.Response=view.CoreWebView2.Environment.CreateWebResourceResponse(new MemoryStream(),416,"Range Not Satisfiable","Content-Range: bytes */"+size+"\r\n");return;}
@@ -240,8 +240,8 @@ internal sealed class ClientWindow : Form{
                 }
                 // A remote path that fails the media path rule throws a plain exception, which
                 // ends in the generic 503 reply.
-                if(!Rules.MediaPath(path2))throw new Exception();
-                var req=new HttpRequestMessage(HttpMethod.Get,Rules.Media+"/suena"+path2);
+                if(!Rules.MediaPath(target))throw new Exception();
+                var req=new HttpRequestMessage(HttpMethod.Get,Rules.Media+"/suena"+target);
                 // The header is parsed against an unbounded size only to reject malformed values
                 // before it is forwarded unchanged.
                 if(range!=null){Rules.Range(range,long.MaxValue);req.Headers.TryAddWithoutValidation("Range",range);}
@@ -253,12 +253,12 @@ internal sealed class ClientWindow : Form{
                 // disposed and refused.
                 if(owner!=generation){response.Dispose();throw new ApiFailure(401,"Sesión no disponible.","");}
                 Stream input=await response.Content.ReadAsStreamAsync();
-                string headers2="Cache-Control: no-store\r\nAccept-Ranges: bytes\r\nContent-Type: "+(response.Content.Headers.ContentType==null?"application/octet-stream":response.Content.Headers.ContentType.ToString())+"\r\n";
-                if(response.Content.Headers.ContentLength.HasValue)headers2+="Content-Length: "+response.Content.Headers.ContentLength.Value+"\r\n";
-                if(response.Content.Headers.ContentRange!=null)headers2+="Content-Range: "+response.Content.Headers.ContentRange+"\r\n";
+                string forwarded="Cache-Control: no-store\r\nAccept-Ranges: bytes\r\nContent-Type: "+(response.Content.Headers.ContentType==null?"application/octet-stream":response.Content.Headers.ContentType.ToString())+"\r\n";
+                if(response.Content.Headers.ContentLength.HasValue)forwarded+="Content-Length: "+response.Content.Headers.ContentLength.Value+"\r\n";
+                if(response.Content.Headers.ContentRange!=null)forwarded+="Content-Range: "+response.Content.Headers.ContentRange+"\r\n";
                 // The upstream status (200 or 206) and length are passed through; an unknown
                 // length is bounded only by long.MaxValue.
-                e.Response=view.CoreWebView2.Environment.CreateWebResourceResponse(new LimitedStream(input,response.Content.Headers.ContentLength??long.MaxValue,response),(int)response.StatusCode,"OK",headers2);
+                e.Response=view.CoreWebView2.Environment.CreateWebResourceResponse(new LimitedStream(input,response.Content.Headers.ContentLength??long.MaxValue,response),(int)response.StatusCode,"OK",forwarded);
             }
             else e.Response=view.CoreWebView2.Environment.CreateWebResourceResponse(new MemoryStream(),404,"Not Found","");
         }
@@ -271,26 +271,26 @@ internal sealed class ClientWindow : Form{
     /// every earlier stream URL then gets a 401.
     /// </summary>
     string StreamUrl(string path)
-    {if(!path.StartsWith("offline:")&&!Rules.MediaPath(path))throw new Exception("Ruta de reproducción no válida.");if(streams.Count>500)streams.Clear();string key=Guid.NewGuid().ToString("N");streams[key]=path;return "https://app.suenaplay.invalid/stream/"+key;}
+    {if(!path.StartsWith("offline:")&&!Rules.MediaPath(path))throw new Exception("Ruta de reproducción no válida.");if(streams.Count>500)streams.Clear();string key=Guid.NewGuid().ToString("N");streams[key]=path;return Rules.Local+"/stream/"+key;}
     /// <summary>
     /// Two steps: the server returns a link, which must be on the media server, carry no user info
     /// and sit under /suena/; then the token from its fragment is posted to the matching entry
     /// endpoint. Music sends the id, a rental sends it as code.
     /// </summary>
-    async System.Threading.Tasks.Task Grant(bool music,string id){var r=await session.Request(Rules.Media,music?"/api/musica/enlace":"/api/reproduccion/enlace","POST",music?(object)new{id}:new{code=id});var payload=Data.Map(r);
+    async Task Grant(bool music,string id){var payload=Data.Map(await session.Request(Rules.Media,music?"/api/musica/enlace":"/api/reproduccion/enlace","POST",music?(object)new{id}:new{code=id}));
         if(!Uri.TryCreate(Data.Text(payload,"url"),UriKind.Absolute,out Uri? uri)||uri.GetLeftPart(UriPartial.Authority)!=Rules.Media||uri.UserInfo!=""||!uri.AbsolutePath.StartsWith("/suena/"))throw new Exception("Enlace de reproducción inválido.");
         // The token must be exactly 64 lowercase hex characters, either first in the fragment or
         // after an ampersand, and end at an ampersand or at the end of the fragment.
         var m=System.Text.RegularExpressions.Regex.Match(uri.Fragment,"(?:^#|&)token=([a-f0-9]{64})(?:&|$)");
         if(!m.Success)throw new Exception("Enlace incompleto.");await session.Request(Rules.Media,music?"/api/musica/entrar":"/api/reproduccion/entrar","POST",new{token=m.Groups[1].Value});}
-    async System.Threading.Tasks.Task Prepare(string path,int owner)
+    async Task Prepare(string path,int owner)
     {if(!Rules.MediaPath(path))throw new Exception();
         // At most 240 polls 1500 ms apart, about six minutes of waiting plus request time; a
         // session change or closing cancels the wait between polls.
         for(int i=0;i<240;i++)
-        {if(owner!=generation||closing)throw new Exception("Reproducción cancelada.");var response=await session.Request(Rules.Media,path,"POST",new{});var state=Data.Map(response);if(Data.Text(state,"state")=="ready")return;await System.Threading.Tasks.Task.Delay(1500);}
+        {if(owner!=generation||closing)throw new Exception("Reproducción cancelada.");var response=await session.Request(Rules.Media,path,"POST",new{});var state=Data.Map(response);if(Data.Text(state,"state")=="ready")return;await Task.Delay(1500);}
         throw new Exception("La preparación está tardando. Vuelve a intentarlo en unos minutos.");}
-    async System.Threading.Tasks.Task<object?> Play(string id)
+    async Task<object?> Play(string id)
     {
         if(!Rules.Match(id,"^[a-f0-9]{20}$")||!tracks.TryGetValue(id,out var track))throw new Exception("Canción no disponible.");
         // A downloaded copy wins whenever the index has the id and the license holds, and then no
@@ -330,7 +330,7 @@ internal sealed class ClientWindow : Form{
         }
         if(changed)SaveDownloads();
     }
-    async System.Threading.Tasks.Task<object?> Download(string id)
+    async Task<object?> Download(string id)
     {
         if(downloading)throw new Exception("Espera a que termine la descarga actual.");
         if(!tracks.TryGetValue(id,out var track)||Data.Text(track,"kind")!="audio")throw new Exception("Solo se descargan canciones.");
@@ -359,7 +359,7 @@ internal sealed class ClientWindow : Form{
                 // below.
                 byte[] seed=Data.Bytes(32);
                 using(var input=await response.Content.ReadAsStreamAsync())
-                    await System.Threading.Tasks.Task.Run(()=>EncryptedAudio.Write(part,new CheckedInput(input,()=>owner==generation&&session.License(),bytes,percent=>{if(!closing)BeginInvoke((Action)delegate{Send(new{type="downloadProgress",id,percent=Math.Round(percent)});});}),seed,account+":"+id));
+                    await Task.Run(()=>EncryptedAudio.Write(part,new CheckedInput(input,()=>owner==generation&&session.License(),bytes,percent=>{if(!closing)BeginInvoke((Action)delegate{Send(new{type="downloadProgress",id,percent=Math.Round(percent)});});}),seed,account+":"+id));
                 if(owner!=generation||account!=session.Account||!session.License())throw new Exception("La sesión cambió durante la descarga.");
                 // Builds a reader over the finished part file with the same seed, context and
                 // size; if that constructor throws, the download fails before the move.
@@ -374,7 +374,7 @@ internal sealed class ClientWindow : Form{
         }
         finally{downloading=false;if(File.Exists(part))File.Delete(part);}
     }
-    async System.Threading.Tasks.Task<object?> Catalog()
+    async Task<object?> Catalog()
     {
         // The previous catalog's ids are recorded so that tracks appearing for the first time can
         // be flagged below.
@@ -413,7 +413,7 @@ internal sealed class ClientWindow : Form{
     /// <summary>
     /// Runs a full Catalog, including the network fetch, and returns its first 30 items.
     /// </summary>
-    async System.Threading.Tasks.Task<object?> Highlights()
+    async Task<object?> Highlights()
     {await Catalog();return new{items=tracks.Values.Take(30).ToArray()};}
     object LocalState()
     {
@@ -422,7 +422,7 @@ internal sealed class ClientWindow : Form{
         var downloaded=downloads.Keys.ToArray();
         return new{remembered=session.Remembered&&!session.Revoked,name=Data.Text(session.State,"name"),email=Data.Text(session.State,"email"),canPlay=session.License(),expires=Data.Number(session.State,"expires"),downloads=downloaded,history=session.State.ContainsKey("history")?session.State["history"]:null,player=session.Account!=""?session.Cached(session.Account+":player"):null};
     }
-    async System.Threading.Tasks.Task CheckSession()
+    async Task CheckSession()
     {
         // Skipped while a check is running, before the page is ready, in preview, or when there is
         // no live remembered session.
@@ -454,7 +454,7 @@ internal sealed class ClientWindow : Form{
     {
         // Messages from any other source, or longer than 300,000 characters, are ignored without a
         // reply.
-        if(e.Source!="https://app.suenaplay.invalid/"||e.WebMessageAsJson.Length>300000)return;
+        if(e.Source!=Rules.Local+"/"||e.WebMessageAsJson.Length>300000)return;
         Dictionary<string,object?> message;try{message=Data.Map(Data.Json.DeserializeObject(e.WebMessageAsJson));}catch{return;}
         string request=Data.Text(message,"request"),action=Data.Text(message,"action");
         // Every reply echoes this 1 to 10 digit request number, so a message without one gets no
@@ -517,7 +517,7 @@ internal sealed class ClientWindow : Form{
             {
                 // Rules.Player derives the saved value from the body and the current tracks, and
                 // it is cached per account.
-                if(preview||!session.Remembered||session.Revoked||session.Account=="")throw new Exception("Inicia sesión.");object? id=Rules.Player(body,tracks);session.Cache(session.Account+":player",id);result=new{ok=true};
+                if(preview||!session.Remembered||session.Revoked||session.Account=="")throw new Exception("Inicia sesión.");session.Cache(session.Account+":player",Rules.Player(body,tracks));result=new{ok=true};
             }
             else if(action=="api")
             {
@@ -528,8 +528,7 @@ internal sealed class ClientWindow : Form{
                 // reach them.
                 if(new[]{"entrar","registro","salir","clave/solicitar"}.Contains(route))throw new Exception("Operación no disponible.");
                 // Las consultas GET se guardan para usarlas sin conexión; las escrituras exigen conexión.
-                object? value2;
-                try{value2=await session.Api(route,method,body.ContainsKey("body")?body["body"]:null);result=value2;if(method=="GET")session.Cache(session.Account+":"+route,new{value=result});}
+                try{result=await session.Api(route,method,body.ContainsKey("body")?body["body"]:null);if(method=="GET")session.Cache(session.Account+":"+route,new{value=result});}
                 catch(ApiFailure){throw;}
                 catch(OperationCanceledException){throw;}
                 catch{if(method!="GET")throw;Dictionary<string,object?> offline=Data.Map(session.Cached(session.Account+":"+route));if(!offline.ContainsKey("value"))throw;result=offline["value"];if(result is Dictionary<string,object?> value)value["_offline"]=true;}
@@ -555,8 +554,7 @@ internal sealed class ClientWindow : Form{
                 // fetched.
                 if(!Rules.Match(code,"^\\d{1,8}$"))throw new Exception("Película no disponible.");
                 await Grant(false,code);
-                var checkout=await session.Request(Rules.Media,"/api/reproducciones/"+code,"GET",null);
-                result=checkout;
+                result=await session.Request(Rules.Media,"/api/reproducciones/"+code,"GET",null);
             }
             else if(action=="movieFile")
                 throw new Exception("Operación no disponible en SuenaPlay.");
@@ -600,5 +598,5 @@ internal sealed class ClientWindow : Form{
     /// Update checks and installs are delegated to ClientUpdater with the current session and this
     /// form.
     /// </summary>
-    async System.Threading.Tasks.Task<object?> CheckUpdate(bool install)=>await ClientUpdater.Check(session,this,install);
+    async Task<object?> CheckUpdate(bool install)=>await ClientUpdater.Check(session,this,install);
 }
