@@ -119,7 +119,7 @@ internal sealed class Session {
     // skipped by the catch without stopping the loop.
     foreach(var raw in Data.Array(State.ContainsKey("cookies")?State["cookies"]:null)){var c=Data.Map(raw);try{var origin=Data.Text(c,"origin");if(!new[]{Rules.Customer,Rules.Media}.Contains(origin))continue;var cookie=new Cookie(Data.Text(c,"name"),Data.Text(c,"value"),"/suena"){HttpOnly=true,Secure=true};var exp=Data.Number(c,"expires");if(exp>0)cookie.Expires=DateTimeOffset.FromUnixTimeMilliseconds((long)exp).UtcDateTime;Cookies.Add(new Uri(origin+"/suena/"),cookie);}catch{}}
     // Redirects are not followed, so every request stays on the origin Request checked.
-    var h=new HttpClientHandler{CookieContainer=Cookies,AllowAutoRedirect=false,AutomaticDecompression=DecompressionMethods.GZip|DecompressionMethods.Deflate};Http=new HttpClient(h){Timeout=TimeSpan.FromSeconds(25)};Http.DefaultRequestHeaders.UserAgent.ParseAdd("SuenaPlayWindows/1.0.3");
+    Http=new HttpClient(new HttpClientHandler{CookieContainer=Cookies,AllowAutoRedirect=false,AutomaticDecompression=DecompressionMethods.GZip|DecompressionMethods.Deflate}){Timeout=TimeSpan.FromSeconds(25)};Http.DefaultRequestHeaders.UserAgent.ParseAdd("SuenaPlayWindows/1.0.3");
   }
   /// <summary>
   /// Distinct avoids saving a cookie twice when the origins are the same. Expired cookies are

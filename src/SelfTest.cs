@@ -91,7 +91,7 @@ static class SelfTest {
       session.Logout(); Check(!session.Remembered, "cierre elimina cuenta recordada");
       // restarted.Folder is the same folder as session's, and the saved file must not contain the
       // e-mail address as UTF-8 text.
-      var manifest = File.ReadAllBytes(Path.Combine(restarted.Folder, "sesion.bin")); Check(!Encoding.UTF8.GetString(manifest).Contains("test@example.invalid"), "manifiesto no guarda identidad en claro");
+      var saved = File.ReadAllBytes(Path.Combine(restarted.Folder, "sesion.bin")); Check(!Encoding.UTF8.GetString(saved).Contains("test@example.invalid"), "manifiesto no guarda identidad en claro");
 
       var now = Data.Now; var active = now - 5L * 24 * 3600000;
       // The four cases follow their labels: kept on day five, cleaned on day fifteen, nothing
